@@ -1,4 +1,5 @@
 using CollectDiagnostic.Common;
+using CollectDiagnostic.Data;
 using CollectDiagnostic.Models;
 using Microsoft.AspNetCore.Builder;
 using System;
@@ -25,6 +26,12 @@ class Program
         builder.Services.AddDistributedMemoryCache();
 
         var app = builder.Build();
+
+        // Create the database with its seed if it is missing
+        using (var context = new CollectDiagnosticContext())
+        {
+            context.Database.EnsureCreated();
+        }
 
         // Configure the HTTP request pipeline.
         if (!app.Environment.IsDevelopment())

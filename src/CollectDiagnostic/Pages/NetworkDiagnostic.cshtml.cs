@@ -81,7 +81,7 @@ namespace CollectDiagnostic.Pages
 
                 Mailsubject = Mailsubject.Replace("{2}", _appConfig.GetAppSettingsByKey("Environment").ConfigValue);
 
-                Mailsubject = HttpContext.Session.GetString("cd_username") != null && HttpContext.Session.GetString("cd_username") != string.Empty ? Mailsubject.Replace("{3}", HttpContext.Session.GetString("cd_username")) : Mailsubject.TrimEnd('-');
+                Mailsubject = HttpContext.Session.GetString("cd_username") != null && HttpContext.Session.GetString("cd_username") != string.Empty ? Mailsubject.Replace("{3}", HttpContext.Session.GetString("cd_username")) : Mailsubject.Replace("{3}", string.Empty).TrimEnd(' ', '-');
 
 
 
@@ -172,7 +172,7 @@ namespace CollectDiagnostic.Pages
             catch (Exception ex)
             {
                 HttpContext.Session.Remove("Network_Analysis_Error");
-                HttpContext.Session.SetString("Network_Analysis_Error", JsonConvert.SerializeObject(ex));
+                HttpContext.Session.SetString("Network_Analysis_Error", JsonConvert.SerializeObject(new Exception(ex.Message) { Source = ex.Source }));
                 Success = true;
             }
             return Success;

@@ -184,7 +184,7 @@ namespace CollectDiagnostic.Pages
         {
             var products = new List<SelectListItem>();
             products.Add(new SelectListItem() { Text = "select", Value = "", Selected = String.IsNullOrEmpty(selproduct) ? true : false });
-            products.AddRange(Enum.GetValues(typeof(Product)).Cast<Product>().Select(e => new SelectListItem { Value = e.ToString(), Text = e.ToString(), Selected = e.ToString().Equals(selproduct) }).ToList());
+            products.AddRange(new GenericRepository<Product>().GetAll().Where(a => a.IsActive).Select(e => new SelectListItem { Value = e.ProductName, Text = e.ProductName, Selected = e.ProductName.Equals(selproduct) }).ToList());
             ViewData["productList"] = JsonConvert.SerializeObject(products);
 
             // Set up status list and load up the values that are passed back
