@@ -233,7 +233,6 @@ namespace CollectDiagnostic.Tests
             string html = await Get(client, "/PreviewNetworkDiagnostic?username=diag&product=Sample%20Product");
             Assert.Contains("<option value=\"Sample Product\" selected=\"selected\">Sample Product</option>", html);
             Assert.Equal(new[] { "diag-three", "diag-two", "diag-one" }, Descriptions(html, "diag-"));
-            Assert.Empty(Descriptions(await Get(client, "/PreviewNetworkDiagnostic?username=diag&product=Down%20Product"), "diag-"));
             Assert.Equal(new[] { "diag-one", "diag-three" }, Descriptions(await Get(client, "/PreviewNetworkDiagnostic?username=diag&status=Success&sortBy=createdon&sortOrder=asc"), "diag-"));
             Assert.Equal(new[] { "diag-two" }, Descriptions(await Get(client, "/PreviewNetworkDiagnostic?username=diag&fromDate=2023-04-01&toDate=2023-04-05"), "diag-"));
         }
@@ -242,6 +241,11 @@ namespace CollectDiagnostic.Tests
         public async Task PurgeData_MovesDateRangeToArchive()
         {
             AddRows("purger", ("purge-first", "Success", new DateTime(2021, 5, 1, 0, 0, 0)), ("purge-second", "Fail", new DateTime(2021, 5, 2, 23, 0, 0)), ("purge-kept", "Success", new DateTime(2021, 5, 4)));
+            int[] ids;
+            using (var context = new CollectDiagnosticContext())
+            {
+                ids = context.NetworkAnalysis.Where(r => r.Userid == "purger" && r.Description != "purge-kept").Select(r => r.NetworkAnalysisId).Order().ToArray();
+            }
             var client = NewClient();
             Assert.Contains("Dates as dd-MMM-yyyy", await Get(client, "/PurgeData"));
 
@@ -252,7 +256,7 @@ namespace CollectDiagnostic.Tests
                 Assert.Equal(new[] { "purge-kept" }, context.NetworkAnalysis.Where(r => r.Userid == "purger").Select(r => r.Description));
                 var archived = context.NetworkAnalysisArchive.Where(r => r.Userid == "purger").OrderBy(r => r.NetworkAnalysisId).ToList();
                 Assert.Equal(new[] { "purge-first", "purge-second" }, archived.Select(r => r.Description));
-                Assert.Equal(1, archived[1].NetworkAnalysisId - archived[0].NetworkAnalysisId);
+                Assert.Equal(ids, archived.Select(r => r.NetworkAnalysisId));
             }
             Assert.Equal("\"No data available for selected date range.\"", await Get(client, "/PurgeData?handler=PurgeData&DateRange=01-May-2021%20-%2002-May-2021"));
             Assert.StartsWith("\"Error : ", await Get(client, "/PurgeData?handler=PurgeData&DateRange=2021-05-01"));

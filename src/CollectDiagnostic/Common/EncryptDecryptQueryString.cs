@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.AspNetCore.WebUtilities;
 
 namespace CollectDiagnostic.Common
 {
@@ -29,7 +30,7 @@ namespace CollectDiagnostic.Common
                     aes.Key = _key;
                     // An unencoded '+' of the Base64 text arrives as a space.
                     byte[] plain = aes.DecryptCbc(Convert.FromBase64String(q.Replace(' ', '+')), _iv);
-                    foreach (var pair in Microsoft.AspNetCore.WebUtilities.QueryHelpers.ParseQuery(Encoding.UTF8.GetString(plain)))
+                    foreach (var pair in QueryHelpers.ParseQuery(Encoding.UTF8.GetString(plain)))
                     {
                         context.Items[pair.Key] = pair.Value.ToString();
                     }
