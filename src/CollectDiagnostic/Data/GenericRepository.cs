@@ -15,7 +15,7 @@ namespace CollectDiagnostic.Data
         // One page (1-based) of the matching rows in the given order; count is the number of all matching rows.
         public IEnumerable<T> Get(SortExpression<T> sortEx, out int count, Expression<Func<T, bool>> predicate, int page, int pageSize)
         {
-            IQueryable<T> query = _context.Set<T>().Where(predicate);
+            IQueryable<T> query = GetWithFilter(predicate);
             count = query.Count();
             return sortEx.Apply(query).Skip((page - 1) * pageSize).Take(pageSize).ToList();
         }
