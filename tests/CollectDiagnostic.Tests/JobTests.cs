@@ -37,16 +37,11 @@ namespace CollectDiagnostic.Tests
             return await response.Content.ReadAsStringAsync();
         }
 
-        // The pages save their rows in the background: wait for them.
-        private static List<NetworkAnalysisModel> WaitForRows(Func<NetworkAnalysisModel, bool> match, int count)
+        // The rows saved by the time the page answered.
+        private static List<NetworkAnalysisModel> SavedRows(Func<NetworkAnalysisModel, bool> match)
         {
-            for (int i = 0; ; i++)
-            {
-                using var context = new CollectDiagnosticContext();
-                var rows = context.NetworkAnalysis.AsEnumerable().Where(match).ToList();
-                if (rows.Count >= count || i == 50) return rows;
-                Thread.Sleep(100);
-            }
+            using var context = new CollectDiagnosticContext();
+            return context.NetworkAnalysis.AsEnumerable().Where(match).ToList();
         }
 
         private static MimeMessage WaitForMail(TestServices services, string to)
@@ -77,7 +72,10 @@ namespace CollectDiagnostic.Tests
         private async Task<HttpClient> VerifiedClient()
         {
             var client = NewClient();
-            Assert.Equal("\"Success.\"", await Get(client, "/NavigateToReports?handler=OTPVerified"));
+            string address = Guid.NewGuid().ToString("N") + "@example.com";
+            await Get(client, "/NavigateToReports?emailid=" + address);
+            string otp = Regex.Match(WaitForMail(_services, address).TextBody, @"\b\d{6}\b").Value;
+            Assert.Equal("\"Success.\"", await Get(client, "/NavigateToReports?handler=OTPVerified&otp=" + otp));
             return client;
         }
 
@@ -120,7 +118,7 @@ namespace CollectDiagnostic.Tests
             Assert.Contains("<td>Execution API Details</td>", html);
             Assert.Contains("<td>Gateway check</td>", html);
             Assert.Contains("<td>Mail relay check</td>", html);
-            var rows = WaitForRows(r => r.Userid == "grace", 3);
+            var rows = SavedRows(r => r.Userid == "grace");
             Assert.Equal(new[] { "Execution API Details", "Gateway check", "Mail relay check" }, rows.Select(r => r.Description).Order());
             Assert.All(rows, r => Assert.Equal("Sample Product", r.Product));
         }
@@ -131,8 +129,11 @@ namespace CollectDiagnostic.Tests
             string html = await Get(NewClient("henry"), "/NetworkDiagnostic?product=DOWN");
 
             Assert.Matches("<td class=\"Fail\">Fail</td>[\\s\\S]*<td>System.Net.Http</td>\\s*<td>[^<]*404", html);
-            var row = Assert.Single(WaitForRows(r => r.Userid == "henry", 1));
+            var row = Assert.Single(SavedRows(r => r.Userid == "henry"));
             Assert.Equal(("Execution API Details", "Fail", "Down Product"), (row.Description, row.Status, row.Product));
+
+            // An unknown product code shows the page without a report.
+            Assert.Contains("No product has the code \"NOPE\".", await Get(NewClient("henry"), "/NetworkDiagnostic?product=NOPE"));
         }
 
         [Fact]
@@ -158,7 +159,7 @@ namespace CollectDiagnostic.Tests
             Assert.Equal("\"successfully saved.\"", await Get(client, handler + "success"));
             await Get(client, handler + "timeout");
 
-            var rows = WaitForRows(r => r.Userid == "ivy", 2).OrderBy(r => r.NetworkAnalysisId).ToList();
+            var rows = SavedRows(r => r.Userid == "ivy").OrderBy(r => r.NetworkAnalysisId).ToList();
             Assert.Equal(new[] { "Success", "Fail" }, rows.Select(r => r.Status));
             Assert.All(rows, r => Assert.Equal(("Internet Provider", "2 sec", "Downloaded 700 bytes", "Sample Product", new DateTime(2026, 1, 1, 10, 0, 0)),
                 (r.Description, r.Duration, r.GenericMessage, r.Product, r.StartTime)));
@@ -172,10 +173,18 @@ namespace CollectDiagnostic.Tests
             Assert.Equal(HttpStatusCode.Redirect, refused.StatusCode);
             Assert.EndsWith("/NavigateToReports", refused.Headers.Location.ToString());
 
+            // An address of another domain gets no password.
+            Assert.Contains("id=\"mailForm\"", await Get(client, "/NavigateToReports?emailid=judy@example.org"));
+            Assert.DoesNotContain(_services.Smtp.ReceivedEmail, m => m.ToAddresses.Any(a => a.Address == "judy@example.org"));
+
             string html = await Get(client, "/NavigateToReports?emailid=judy@example.com");
             string otp = Regex.Match(WaitForMail(_services, "judy@example.com").TextBody, @"\b\d{6}\b").Value;
-            Assert.Contains("\"" + otp + "\"", html);
-            Assert.Equal("\"Success.\"", await Get(client, "/NavigateToReports?handler=OTPVerified"));
+            Assert.DoesNotContain(otp, html);
+            // Without the mailed password, or with another, the session stays unverified.
+            Assert.StartsWith("\"Error: ", await Get(client, "/NavigateToReports?handler=OTPVerified"));
+            Assert.StartsWith("\"Error: ", await Get(client, "/NavigateToReports?handler=OTPVerified&otp=" + (otp == "000000" ? "111111" : "000000")));
+            Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/PreviewNetworkAnalysis")).StatusCode);
+            Assert.Equal("\"Success.\"", await Get(client, "/NavigateToReports?handler=OTPVerified&otp=" + otp));
             Assert.Contains("rows; this page shows", await Get(client, "/PreviewNetworkAnalysis"));
         }
 
@@ -234,7 +243,8 @@ namespace CollectDiagnostic.Tests
             Assert.Contains("<option value=\"Sample Product\" selected=\"selected\">Sample Product</option>", html);
             Assert.Equal(new[] { "diag-three", "diag-two", "diag-one" }, Descriptions(html, "diag-"));
             Assert.Equal(new[] { "diag-one", "diag-three" }, Descriptions(await Get(client, "/PreviewNetworkDiagnostic?username=diag&status=Success&sortBy=createdon&sortOrder=asc"), "diag-"));
-            Assert.Equal(new[] { "diag-two" }, Descriptions(await Get(client, "/PreviewNetworkDiagnostic?username=diag&fromDate=2023-04-01&toDate=2023-04-05"), "diag-"));
+            // Both dates are whole calendar days.
+            Assert.Equal(new[] { "diag-three", "diag-two" }, Descriptions(await Get(client, "/PreviewNetworkDiagnostic?username=diag&fromDate=2023-04-02&toDate=2023-04-05"), "diag-"));
         }
 
         [Fact]
@@ -246,7 +256,10 @@ namespace CollectDiagnostic.Tests
             {
                 ids = context.NetworkAnalysis.Where(r => r.Userid == "purger" && r.Description != "purge-kept").Select(r => r.NetworkAnalysisId).Order().ToArray();
             }
-            var client = NewClient();
+            // A session without the one-time password purges nothing.
+            Assert.StartsWith("\"Error : ", await Get(NewClient(), "/PurgeData?handler=PurgeData&DateRange=01-May-2021%20-%2002-May-2021"));
+            Assert.Equal(3, SavedRows(r => r.Userid == "purger").Count);
+            var client = await VerifiedClient();
             Assert.Contains("Dates as dd-MMM-yyyy", await Get(client, "/PurgeData"));
 
             Assert.Equal("\"Data deleted successfully.\"", await Get(client, "/PurgeData?handler=PurgeData&DateRange=01-May-2021%20-%2002-May-2021"));

@@ -52,7 +52,7 @@ namespace CollectDiagnostic.Pages
                         Selected = a.AppCode.ToString().Equals(product) ,
                         
                     }).ToList();
-                if(string.IsNullOrEmpty(product))
+                if(string.IsNullOrEmpty(product) && lstproduct.Count > 0)
                 { 
                     lstproduct[0].Selected = true;
                 }
@@ -95,7 +95,7 @@ namespace CollectDiagnostic.Pages
             {
                 HttpContext.Session.Remove("Network_Analysis_Error");
                 HttpContext.Session.SetString("Network_Analysis_Error", JsonConvert.SerializeObject(ex));
-                Success = true;
+                Success = false;
             }
             return Success;
         }

@@ -21,24 +21,25 @@ namespace CollectDiagnostic.Pages
             _appConfig = new AppCacheManager(_distributedCache);
         }
         /// <summary>
-        /// Preparing the reports page and sending an OTP mail if an email id is given.
+        /// Preparing the reports page and sending an OTP mail if an email id of the allowed domain is given.
         /// </summary>
         /// <param name="emailid"></param>
         public void OnGet(string emailid)
         {
             ViewData["NetworkPath"] = HttpContext.Request.Scheme + "://" + HttpContext.Request.Host.ToString() + "/";
             ViewData["vdPath"] = GetConnectionString.GetVDPath();
-            ViewData["showEmail"] = !string.IsNullOrEmpty(emailid);
+            ViewData["showEmail"] = !string.IsNullOrEmpty(emailid) && emailid.Trim().EndsWith("@" + _appConfig.GetAppSettingsByKey("eOTPDomain").ConfigValue, StringComparison.OrdinalIgnoreCase);
 
             ViewData["OTPExpiryTime"] = _appConfig.GetAppSettingsByKey("OTPExpiryTime").ConfigValue;
             ViewData["Domain"] = _appConfig.GetAppSettingsByKey("eOTPDomain").ConfigValue;
 
-            if (!string.IsNullOrEmpty(emailid))
+            if ((bool)ViewData["showEmail"])
             {
                 OTPoperations otpOperations = new OTPoperations(_distributedCache);
                 string mailId = emailid;
                 string otp = otpOperations.GenerateOTP();
-                ViewData["otp"] = otp;
+                HttpContext.Session.SetString("otp", otp);
+                HttpContext.Session.SetString("otpExpiry", DateTime.UtcNow.AddMinutes(Convert.ToDouble(_appConfig.GetAppSettingsByKey("OTPExpiryTime").ConfigValue)).Ticks.ToString());
                 string MailBody = _appConfig.GetAppSettingsByKey("eOTPBody").ConfigValue;
 
                 MailBody = MailBody.Replace("{0}", otp);
@@ -50,7 +51,7 @@ namespace CollectDiagnostic.Pages
             }
 
         }
-        public IActionResult OnGetOTPVerified()
+        public IActionResult OnGetOTPVerified(string otp)
         {
             try
             {
@@ -61,6 +62,10 @@ namespace CollectDiagnostic.Pages
                 ViewData["OTPExpiryTime"] = _appConfig.GetAppSettingsByKey("OTPExpiryTime").ConfigValue;
                 ViewData["Domain"] = _appConfig.GetAppSettingsByKey("eOTPDomain").ConfigValue;
 
+                if (string.IsNullOrEmpty(otp) || otp.Trim() != HttpContext.Session.GetString("otp") || DateTime.UtcNow.Ticks > Convert.ToInt64(HttpContext.Session.GetString("otpExpiry")))
+                {
+                    return new JsonResult("Error: the one-time password is wrong or has expired.");
+                }
                 HttpContext.Session.SetString("otpVerifySuccess", "true");
 
                 return new JsonResult("Success.");

@@ -14,6 +14,7 @@ namespace CollectDiagnostic.Pages
         private GenericRepository<Product> _repoProduct;
         private GenericRepository<NetworkAnalysisModel> _repoNetworkAnalysis;
         public Dictionary<string, eToolsReportModel> NetworkAnalysis { get; set; }
+        private DateTime _apiStartTime;
 
         AppCacheManager _appConfig;
         private readonly IDistributedCache _distributedCache;
@@ -40,6 +41,10 @@ namespace CollectDiagnostic.Pages
             _repoProduct = new GenericRepository<Product>();
 
             Product prod = _repoProduct.GetAll().Where(a => a.AppCode == product).FirstOrDefault();
+            if (prod == null)
+            {
+                return;
+            }
 
             GetNetworkAnalysis(prod.AppCode);
             GetAPIDetails();
@@ -139,10 +144,7 @@ namespace CollectDiagnostic.Pages
                 networkAnalysisReport.Product = prod.ProductName;
 
 
-                Task.Run(() =>
-                {
-                    _repoNetworkAnalysis.Insert(networkAnalysisReport);
-                });
+                _repoNetworkAnalysis.Insert(networkAnalysisReport);
 
                 return new JsonResult("successfully saved.");
             }
@@ -154,7 +156,7 @@ namespace CollectDiagnostic.Pages
         public bool GetNetworkAnalysis(string product)
         {
             bool Success = false;
-            DateTime startTime = DateTime.UtcNow;
+            _apiStartTime = DateTime.UtcNow;
 
             try
             {
@@ -173,7 +175,7 @@ namespace CollectDiagnostic.Pages
             {
                 HttpContext.Session.Remove("Network_Analysis_Error");
                 HttpContext.Session.SetString("Network_Analysis_Error", JsonConvert.SerializeObject(new Exception(ex.Message) { Source = ex.Source }));
-                Success = true;
+                Success = false;
             }
             return Success;
         }
@@ -182,7 +184,7 @@ namespace CollectDiagnostic.Pages
         {
             eToolsReportModel reportData = new eToolsReportModel();
             reportData.Description = "Execution API Details";
-            DateTime startTime = DateTime.UtcNow;
+            DateTime startTime = _apiStartTime;
 
             if (HttpContext.Session.GetString("Network_Analysis_Error") == string.Empty)
             {
@@ -275,10 +277,7 @@ namespace CollectDiagnostic.Pages
                 networkAnalysisReport += JsonConvert.SerializeObject(item.Value).Replace("\"", "").Replace("{", "").Replace("}", "").Replace(",", " \n ");
             }
             HttpContext.Session.SetString("NetworkAnalysisReport", networkAnalysisReport);
-            Task.Run(() =>
-            {
-                _repoNetworkAnalysis.InsertRange(networkAnalysisReports);
-            });
+            _repoNetworkAnalysis.InsertRange(networkAnalysisReports);
         }
 
     }

@@ -246,9 +246,8 @@ namespace CollectDiagnostic.Pages
             if (!string.IsNullOrEmpty(toDate))
             {
                 // The end bound is the day after toDate, so a range of 01-Jan to 01-Jan covers the
-                // whole of that day. Using <= means a row stamped exactly at the next midnight is
-                // also included.
-                predicate = predicate.And(d => (d.CreatedOn <= UserTimezone.GetUtcTime(DateTime.ParseExact(toDate, curFormat, null).AddDays(1), TimeZoneInfo.Local.Id)));
+                // whole of that day, and no more.
+                predicate = predicate.And(d => (d.CreatedOn < UserTimezone.GetUtcTime(DateTime.ParseExact(toDate, curFormat, null).AddDays(1), TimeZoneInfo.Local.Id)));
             }
             var modelData = new List<NetworkAnalysisModel>();
             _repoNetworkAnalysis = new GenericRepository<NetworkAnalysisModel>();

@@ -213,11 +213,11 @@ namespace CollectDiagnostic.Pages
             }
             if (!string.IsNullOrEmpty(fromDate))
             {
-                predicate = predicate.And(d => d.CreatedOn > Convert.ToDateTime(fromDate));
+                predicate = predicate.And(d => d.CreatedOn >= Convert.ToDateTime(fromDate));
             }
             if (!string.IsNullOrEmpty(toDate))
             {
-                predicate = predicate.And(d => d.CreatedOn < Convert.ToDateTime(toDate));
+                predicate = predicate.And(d => d.CreatedOn < Convert.ToDateTime(toDate).AddDays(1));
             }
 
             List<NetworkAnalysisModel> logs = new List<NetworkAnalysisModel>();

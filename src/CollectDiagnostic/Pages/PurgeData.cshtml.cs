@@ -35,6 +35,10 @@ namespace CollectDiagnostic.Pages
         {
             try
             {
+                if (HttpContext.Session.GetString("otpVerifySuccess") != "true")
+                {
+                    return new JsonResult("Error : verify your mail address on NavigateToReports first.");
+                }
                 string _SystemDateFormat = _appConfig.GetAppSettingsByKey("DateFormat").ConfigValue;
                 var range = DateRange;
                 ViewData["NetworkPath"] = HttpContext.Request.Scheme + "://" + HttpContext.Request.Host.ToString() + "/";
@@ -48,7 +52,7 @@ namespace CollectDiagnostic.Pages
 
                 var predicate = PredicateBuilder.True<NetworkAnalysisModel>();
                 predicate = predicate.And(d => d.CreatedOn >= fromDate);
-                predicate = predicate.And(d => d.CreatedOn <= toDate);
+                predicate = predicate.And(d => d.CreatedOn < toDate);
 
                 List<NetworkAnalysisModel> logs = new List<NetworkAnalysisModel>();
                 _repoNetworkAnalysis = new GenericRepository<NetworkAnalysisModel>();
