@@ -69,13 +69,14 @@ namespace CollectDiagnostic.Tests
         private static string[] Descriptions(string html, string prefix) =>
             Regex.Matches(html, "<td>(" + prefix + "[^<]*)</td>").Select(m => m.Groups[1].Value).ToArray();
 
+        private string MailedOtp(string to) => Regex.Match(WaitForMail(_services, to).TextBody, @"\b\d{6}\b").Value;
+
         private async Task<HttpClient> VerifiedClient()
         {
             var client = NewClient();
             string address = Guid.NewGuid().ToString("N") + "@example.com";
             await Get(client, "/NavigateToReports?emailid=" + address);
-            string otp = Regex.Match(WaitForMail(_services, address).TextBody, @"\b\d{6}\b").Value;
-            Assert.Equal("\"Success.\"", await Get(client, "/NavigateToReports?handler=OTPVerified&otp=" + otp));
+            Assert.Equal("\"Success.\"", await Get(client, "/NavigateToReports?handler=OTPVerified&otp=" + MailedOtp(address)));
             return client;
         }
 
@@ -178,7 +179,7 @@ namespace CollectDiagnostic.Tests
             Assert.DoesNotContain(_services.Smtp.ReceivedEmail, m => m.ToAddresses.Any(a => a.Address == "judy@example.org"));
 
             string html = await Get(client, "/NavigateToReports?emailid=judy@example.com");
-            string otp = Regex.Match(WaitForMail(_services, "judy@example.com").TextBody, @"\b\d{6}\b").Value;
+            string otp = MailedOtp("judy@example.com");
             Assert.DoesNotContain(otp, html);
             // Without the mailed password, or with another, the session stays unverified.
             Assert.StartsWith("\"Error: ", await Get(client, "/NavigateToReports?handler=OTPVerified"));
