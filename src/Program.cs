@@ -23,8 +23,6 @@ class Program
 
         builder.Services.AddTransient<AppCacheManager>();
 
-        builder.Services.AddDistributedMemoryCache();
-
         var app = builder.Build();
 
         // Create the database with its seed if it is missing
