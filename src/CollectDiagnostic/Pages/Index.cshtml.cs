@@ -75,9 +75,6 @@ namespace CollectDiagnostic.Pages
         public bool GetNetworkAnalysis(string product)
         {
             bool Success = false;
-            eToolsReportModel reportData = new eToolsReportModel();
-            reportData.Description = "Execution API Details";
-            DateTime startTime = DateTime.UtcNow;
             try
             {
                 Common.NetworkAnalysis Networkanalysis = new Common.NetworkAnalysis();
