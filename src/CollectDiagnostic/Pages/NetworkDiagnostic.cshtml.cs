@@ -200,9 +200,9 @@ namespace CollectDiagnostic.Pages
                     reportData.URL = GetConnectionString.GeteToolsAPI() + GetConnectionString.GeteToolsEndpoint();
 
                     NetworkAnalysis.Add(reportData.Description, reportData);
-                    var deserializedProduct = JsonConvert.DeserializeObject<List<eToolsReportModel>>(response);
+                    var reports = JsonConvert.DeserializeObject<List<eToolsReportModel>>(response);
 
-                    foreach (var item in deserializedProduct)
+                    foreach (var item in reports)
                     {
                         NetworkAnalysis.Add(item.Description, item);
                     }
@@ -224,8 +224,7 @@ namespace CollectDiagnostic.Pages
 
             else
             {
-                Exception ex = new Exception();
-                ex = JsonConvert.DeserializeObject<Exception>(HttpContext.Session.GetString("Network_Analysis_Error"));
+                Exception ex = JsonConvert.DeserializeObject<Exception>(HttpContext.Session.GetString("Network_Analysis_Error"));
 
                 reportData.StartTime = startTime;
                 reportData.EndTime = DateTime.UtcNow;
