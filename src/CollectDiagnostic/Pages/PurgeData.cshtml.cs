@@ -40,23 +40,21 @@ namespace CollectDiagnostic.Pages
                     return new JsonResult("Error : verify your mail address on NavigateToReports first.");
                 }
                 string _SystemDateFormat = _appConfig.GetAppSettingsByKey("DateFormat").ConfigValue;
-                var range = DateRange;
                 ViewData["NetworkPath"] = HttpContext.Request.Scheme + "://" + HttpContext.Request.Host.ToString() + "/";
                 ViewData["vdPath"] = GetConnectionString.GetVDPath();
                 ViewData["dateFormat"] = _SystemDateFormat;
                 ViewData["timeFormat"] = _appConfig.GetAppSettingsByKey("TimeFormat").ConfigValue;
                 ViewData["MinYear"] = _appConfig.GetAppSettingsByKey("MinYear").ConfigValue;
 
-                DateTime fromDate = UserTimezone.GetUtcTime(DateTime.ParseExact(range.Substring(0, _SystemDateFormat.Length), _SystemDateFormat, null), TimeZoneInfo.Local.Id);
-                DateTime toDate = UserTimezone.GetUtcTime(DateTime.ParseExact(range.Substring(_SystemDateFormat.Length + 3, _SystemDateFormat.Length), _SystemDateFormat, null).AddDays(1), TimeZoneInfo.Local.Id);
+                DateTime fromDate = UserTimezone.GetUtcTime(DateTime.ParseExact(DateRange.Substring(0, _SystemDateFormat.Length), _SystemDateFormat, null), TimeZoneInfo.Local.Id);
+                DateTime toDate = UserTimezone.GetUtcTime(DateTime.ParseExact(DateRange.Substring(_SystemDateFormat.Length + 3, _SystemDateFormat.Length), _SystemDateFormat, null).AddDays(1), TimeZoneInfo.Local.Id);
 
                 var predicate = PredicateBuilder.True<NetworkAnalysisModel>();
                 predicate = predicate.And(d => d.CreatedOn >= fromDate);
                 predicate = predicate.And(d => d.CreatedOn < toDate);
 
-                List<NetworkAnalysisModel> logs = new List<NetworkAnalysisModel>();
                 _repoNetworkAnalysis = new GenericRepository<NetworkAnalysisModel>();
-                logs = _repoNetworkAnalysis.GetWithFilter(predicate).ToList();
+                List<NetworkAnalysisModel> logs = _repoNetworkAnalysis.GetWithFilter(predicate).ToList();
                 if (logs.Count > 0)
                 {
                     _repoNetworkAnalysisArchive = new GenericRepository<NetworkAnalysisArchiveModel>();
