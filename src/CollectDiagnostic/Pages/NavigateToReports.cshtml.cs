@@ -36,7 +36,6 @@ namespace CollectDiagnostic.Pages
             if ((bool)ViewData["showEmail"])
             {
                 OTPoperations otpOperations = new OTPoperations(_distributedCache);
-                string mailId = emailid;
                 string otp = otpOperations.GenerateOTP();
                 HttpContext.Session.SetString("otp", otp);
                 HttpContext.Session.SetString("otpExpiry", DateTime.UtcNow.AddMinutes(Convert.ToDouble(_appConfig.GetAppSettingsByKey("OTPExpiryTime").ConfigValue)).Ticks.ToString());
@@ -46,7 +45,7 @@ namespace CollectDiagnostic.Pages
 
                 MailBody = MailBody.Replace("{1}", _appConfig.GetAppSettingsByKey("OTPExpiryTime").ConfigValue);
 
-                otpOperations.SendEmail(mailId, MailBody,
+                otpOperations.SendEmail(emailid, MailBody,
                     _appConfig.GetAppSettingsByKey("eOTPSubject").ConfigValue);
             }
 
