@@ -174,27 +174,27 @@ namespace CollectDiagnostic.Pages
 
             // The leading "Select" entry with an empty value stands for no filter and is selected
             // when nothing was chosen.
-            var list = new List<SelectListItem>();
-            list.Add(new SelectListItem { Text = "Select", Value = "", Selected = string.IsNullOrEmpty(selproduct) });
+            var products = new List<SelectListItem>();
+            products.Add(new SelectListItem { Text = "Select", Value = "", Selected = string.IsNullOrEmpty(selproduct) });
             _repoProduct = new GenericRepository<Product>();
             // Only active products are offered, yet rows for inactive products still show when no
             // product filter is set.
-            list.AddRange(_repoProduct.GetAll().Where(a => a.IsActive == true).Select(e => new SelectListItem
+            products.AddRange(_repoProduct.GetAll().Where(a => a.IsActive == true).Select(e => new SelectListItem
             {
                 Value = e.AppCode.ToString(),
                 Text = e.ProductName.ToString(),
                 Selected = e.ProductName.ToString().Equals(selproduct)
 
             }).ToList());
-            ViewData["productList"] = JsonConvert.SerializeObject(list);
+            ViewData["productList"] = JsonConvert.SerializeObject(products);
 
-            var list1 = new List<SelectListItem>();
-            list1.Add(new SelectListItem { Text = "Select", Value = "", Selected = string.IsNullOrEmpty(selstatus) });
+            var statuses = new List<SelectListItem>();
+            statuses.Add(new SelectListItem { Text = "Select", Value = "", Selected = string.IsNullOrEmpty(selstatus) });
             // Status matching is case-insensitive for the dropdown, but the query filter compares
             // Status exactly.
-            list1.Add(new SelectListItem { Text = "Success", Value = "Success", Selected = (!string.IsNullOrEmpty(selstatus) && selstatus.ToLower().Equals("success")) });
-            list1.Add(new SelectListItem { Text = "Fail", Value = "Fail", Selected = (!string.IsNullOrEmpty(selstatus) && selstatus.ToLower().Equals("fail")) });
-            ViewData["statuslist"] = JsonConvert.SerializeObject(list1);
+            statuses.Add(new SelectListItem { Text = "Success", Value = "Success", Selected = (!string.IsNullOrEmpty(selstatus) && selstatus.ToLower().Equals("success")) });
+            statuses.Add(new SelectListItem { Text = "Fail", Value = "Fail", Selected = (!string.IsNullOrEmpty(selstatus) && selstatus.ToLower().Equals("fail")) });
+            ViewData["statuslist"] = JsonConvert.SerializeObject(statuses);
             #endregion
         }
         public int GetNetworkLogs(int page, string username, string product, string status, string fromDate, string toDate, string description, string url, string resmessage, string genmessage, SortExpression<NetworkAnalysisModel> sortEx)
@@ -249,9 +249,8 @@ namespace CollectDiagnostic.Pages
                 // whole of that day, and no more.
                 predicate = predicate.And(d => (d.CreatedOn < UserTimezone.GetUtcTime(DateTime.ParseExact(toDate, curFormat, null).AddDays(1), TimeZoneInfo.Local.Id)));
             }
-            var modelData = new List<NetworkAnalysisModel>();
             _repoNetworkAnalysis = new GenericRepository<NetworkAnalysisModel>();
-            modelData = _repoNetworkAnalysis.Get(sortEx, out int count, predicate, page, PageSize).ToList();
+            var modelData = _repoNetworkAnalysis.Get(sortEx, out int count, predicate, page, PageSize).ToList();
             // Conversion to local time happens after paging and only on the returned page, so
             // sorting and filtering stay on stored values while the view shows local time.
             modelData.ForEach(a =>
