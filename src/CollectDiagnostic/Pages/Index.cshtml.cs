@@ -47,9 +47,9 @@ namespace CollectDiagnostic.Pages
                     .Where(a => a.IsActive == true).ToList()
                     .Select(a => new SelectListItem
                     {
-                        Value = a.AppCode.ToString(),
-                        Text = a.ProductName.ToString(),
-                        Selected = a.AppCode.ToString().Equals(product) ,
+                        Value = a.AppCode,
+                        Text = a.ProductName,
+                        Selected = a.AppCode.Equals(product) ,
                         
                     }).ToList();
                 if(string.IsNullOrEmpty(product) && lstproduct.Count > 0)

@@ -181,9 +181,9 @@ namespace CollectDiagnostic.Pages
             // product filter is set.
             products.AddRange(_repoProduct.GetAll().Where(a => a.IsActive == true).Select(e => new SelectListItem
             {
-                Value = e.AppCode.ToString(),
-                Text = e.ProductName.ToString(),
-                Selected = e.ProductName.ToString().Equals(selproduct)
+                Value = e.AppCode,
+                Text = e.ProductName,
+                Selected = e.ProductName.Equals(selproduct)
 
             }).ToList());
             ViewData["productList"] = JsonConvert.SerializeObject(products);
