@@ -48,7 +48,7 @@ namespace CollectDiagnostic.Pages
             ViewData["sortBy"] = sortBy;
             ViewData["prevSortBy"] = prevSortBy ?? string.Empty;
 
-            SortExpression<NetworkAnalysisModel> sortEx = new SortExpression<NetworkAnalysisModel>(p => p.NetworkAnalysisId, ListSortDirection.Descending); ;
+            SortExpression<NetworkAnalysisModel> sortEx = new SortExpression<NetworkAnalysisModel>(p => p.NetworkAnalysisId, ListSortDirection.Descending);
             switch (sortBy)
             {
                 case null:
@@ -183,17 +183,17 @@ namespace CollectDiagnostic.Pages
         public void BasicSetup(string selproduct, string selstatus)
         {
             var products = new List<SelectListItem>();
-            products.Add(new SelectListItem() { Text = "select", Value = "", Selected = String.IsNullOrEmpty(selproduct) ? true : false });
+            products.Add(new SelectListItem() { Text = "select", Value = "", Selected = String.IsNullOrEmpty(selproduct) });
             products.AddRange(new GenericRepository<Product>().GetAll().Where(a => a.IsActive).Select(e => new SelectListItem { Value = e.ProductName, Text = e.ProductName, Selected = e.ProductName.Equals(selproduct) }).ToList());
             ViewData["productList"] = JsonConvert.SerializeObject(products);
 
             // Set up status list and load up the values that are passed back
 
-            var status = new List<SelectListItem>();
-            status.Add(new SelectListItem() { Text = "select", Value = "", Selected = String.IsNullOrEmpty(selstatus) ? true : false });
-            status.Add(new SelectListItem() { Text = "Success", Value = "Success", Selected = (!String.IsNullOrEmpty(selstatus) && selstatus.ToLower().Equals("success")) ? true : false });
-            status.Add(new SelectListItem() { Text = "Fail", Value = "Fail", Selected = (!String.IsNullOrEmpty(selstatus) && selstatus.ToLower().Equals("fail")) ? true : false });
-            ViewData["statuslist"] = JsonConvert.SerializeObject(status);
+            var statuses = new List<SelectListItem>();
+            statuses.Add(new SelectListItem() { Text = "select", Value = "", Selected = String.IsNullOrEmpty(selstatus) });
+            statuses.Add(new SelectListItem() { Text = "Success", Value = "Success", Selected = (!String.IsNullOrEmpty(selstatus) && selstatus.ToLower().Equals("success")) });
+            statuses.Add(new SelectListItem() { Text = "Fail", Value = "Fail", Selected = (!String.IsNullOrEmpty(selstatus) && selstatus.ToLower().Equals("fail")) });
+            ViewData["statuslist"] = JsonConvert.SerializeObject(statuses);
         }
         public int GetNetworkLogs(int page, string username, string product, string status, string fromDate, string toDate, SortExpression<NetworkAnalysisModel> sortEx)
         {
@@ -220,10 +220,8 @@ namespace CollectDiagnostic.Pages
                 predicate = predicate.And(d => d.CreatedOn < Convert.ToDateTime(toDate).AddDays(1));
             }
 
-            List<NetworkAnalysisModel> logs = new List<NetworkAnalysisModel>();
             _repoNetworkAnalysis = new GenericRepository<NetworkAnalysisModel>();
-            int totalcount;
-            logs = _repoNetworkAnalysis.Get(sortEx, out totalcount, predicate, page, PageSize).ToList();
+            List<NetworkAnalysisModel> logs = _repoNetworkAnalysis.Get(sortEx, out int totalcount, predicate, page, PageSize).ToList();
 
             ViewData["NetworkAnalysis"] = JsonConvert.SerializeObject(logs);
             ViewData["product"] = product ?? string.Empty;
